@@ -13,6 +13,7 @@ namespace InstallJava.Tests
     {
         const string AccessBridge = "com.sun.java.accessibility.AccessBridge";
         static readonly string Root = FindRoot(AppContext.BaseDirectory);
+        static readonly string ExeFolder = Path.Combine(Root, "src", "bin", "Debug", "net48");
         readonly string work = Path.Combine(AppContext.BaseDirectory, "runs", Guid.NewGuid().ToString("N"));
 
         [Fact]
@@ -106,9 +107,8 @@ namespace InstallJava.Tests
 
         static void AssertInstalled(string home, string bits, string log)
         {
-            var exeFolder = Path.Combine(Root, "src", "bin", "Debug", "net48");
             foreach (var file in new[] { $"bin/JavaAccessBridge-{bits}.dll", $"bin/JAWTAccessBridge-{bits}.dll", $"lib/ext/access-bridge-{bits}.jar", "lib/ext/jaccess.jar" })
-                Assert.Equal(File.ReadAllText(Path.Combine(exeFolder, Path.GetFileName(file))), File.ReadAllText(Path.Combine(home, file)));
+                Assert.Equal(File.ReadAllText(Path.Combine(ExeFolder, Path.GetFileName(file))), File.ReadAllText(Path.Combine(home, file)));
             var javaw = Regex.Escape(Path.Combine(home, "bin", "javaw.exe"));
             Assert.Matches($"START javaw: {javaw}\n.*: END javaw: {javaw}\n", log);
         }
@@ -124,7 +124,7 @@ namespace InstallJava.Tests
             var config = Path.Combine(work, "config");
             Directory.CreateDirectory(config);
             var start = new ProcessStartInfo(Path.Combine(Root, "stubs", "fixed-drives.sh"));
-            foreach (var argument in drives.Append("--").Append("mono").Append(Path.Combine(Root, "src", "bin", "Debug", "net48", "InstallJava.exe")))
+            foreach (var argument in drives.Append("--").Append("mono").Append(Path.Combine(ExeFolder, "InstallJava.exe")))
                 start.ArgumentList.Add(argument);
             start.Environment["XDG_CONFIG_HOME"] = config;
             using (var program = Process.Start(start))
